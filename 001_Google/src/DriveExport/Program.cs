@@ -170,14 +170,14 @@ namespace DriveExport
 
             DriveExportLIB.Loggers.WriteLog(DriveExportLIB.LogLevel.INFOM, "-", "DriveExport " + System.Reflection.Assembly.GetExecutingAssembly().GetName().Version?.ToString());
 
-            DriveExportLIB.Loggers.WriteLog(DriveExportLIB.LogLevel.INFO, "-", $"DefaultConnectionLimit={System.Net.ServicePointManager.DefaultConnectionLimit}");
+            DriveExportLIB.Loggers.WriteLog(DriveExportLIB.LogLevel.INFOM, "-", $"DefaultConnectionLimit={System.Net.ServicePointManager.DefaultConnectionLimit}");
             // Raised to at least 100 so parallel downloads are not throttled by the default
             // per-host connection limit; a higher configured value is kept.
             if (System.Net.ServicePointManager.DefaultConnectionLimit < (100))
             {
                 System.Net.ServicePointManager.DefaultConnectionLimit = 100;
             }
-            DriveExportLIB.Loggers.WriteLog(DriveExportLIB.LogLevel.INFO, "-", $"DefaultConnectionLimit={System.Net.ServicePointManager.DefaultConnectionLimit}");
+            DriveExportLIB.Loggers.WriteLog(DriveExportLIB.LogLevel.INFOM, "-", $"DefaultConnectionLimit={System.Net.ServicePointManager.DefaultConnectionLimit}");
 
             Common.WriteLog codeLoggerDelegate = new Common.WriteLog(DriveExportLIB.Loggers.WriteLog);
 

@@ -177,7 +177,7 @@ namespace DriveExportLIB
                 User newUser = new User()
                 {
                     PrimayEmail = gUser.PrimaryEmail,
-                    Status = (gUser.Suspended == true && !_cfg.ProcessSuspendedUsers) ? ProcessItemStatus.InvalidUser : ProcessItemStatus.ToBeProcessed
+                    Status = (gUser.Suspended == true && !_cfg.ProcessSuspendedUsers) ? ProcessItemStatus.Suspended : ProcessItemStatus.ToBeProcessed
                 };
                 users.Add(newUser);
                 // A user whose org unit is not listed exactly is moved out. The match is a full

@@ -193,7 +193,7 @@ namespace DriveExportLIB
                                     {
                                         Counters.IncrementWA1ERR();
                                     }
-                                    DoLog(downloadResult == MediaDownloadResult.OK ? LogLevel.INFOM : LogLevel.WARN, _currentuserEmailOrTeamDrive, "WORKAROUND1 >>> Result: " + wa1Res.DownloadResult + " >>> Info: " + wa1Res.LogMessage);
+                                    DoLog(downloadResult == MediaDownloadResult.OK ? LogLevel.INFOM : LogLevel.WARNG, _currentuserEmailOrTeamDrive, "WORKAROUND1 >>> Result: " + wa1Res.DownloadResult + " >>> Info: " + wa1Res.LogMessage);
                                 }
                                 else
                                 {

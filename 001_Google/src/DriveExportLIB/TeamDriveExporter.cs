@@ -1,4 +1,3 @@
-using DriveExportLIB.Support;
 using Google.Apis.Auth.OAuth2;
 using Google.Apis.Drive.v3;
 using System;
@@ -141,7 +140,7 @@ namespace DriveExportLIB
                         this.DoLog(LogLevel.ERROR, errormsg);
                         if (this.TelemetryAgent != null)
                         {
-                            this.TelemetryAgent.NotifyEvent(this._myTeamDrive, (int)LogLevel.CRITICAL, "TeamDrive", "", errormsg, "");
+                            this.TelemetryAgent.NotifyEvent(this._myTeamDrive, (int)LogLevel.FATAL, "TeamDrive", "", errormsg, "");
                         }
                     }
                     // sanitization
@@ -245,7 +244,7 @@ namespace DriveExportLIB
                 }
                 else
                 {
-                    this._myTeamDrive.Status = (licenseLimitReached ? ProcessItemStatus.Aborted_LicenceLimitation : ProcessItemStatus.Completed_OK);
+                    this._myTeamDrive.Status = (licenseLimitReached ? ProcessItemStatus.OverQuota : ProcessItemStatus.Processed);
                 }
 
                 if (licenseLimitReached)
@@ -272,7 +271,7 @@ namespace DriveExportLIB
                 this.DoLog(LogLevel.ERROR, exc.ToString());
                 if (this.TelemetryAgent != null)
                 {
-                    this.TelemetryAgent.NotifyEvent(this._myTeamDrive, (int)LogLevel.CRITICAL, "TeamDrive", "", "user-level-exception: " + exc.Message, exc.ToString());
+                    this.TelemetryAgent.NotifyEvent(this._myTeamDrive, (int)LogLevel.FATAL, "TeamDrive", "", "user-level-exception: " + exc.Message, exc.ToString());
                 }
             }
 

@@ -88,7 +88,7 @@ namespace DriveExportLIB
 
             try
             {
-                TelemetryAgent?.NotifyEvent(_user, TLM_EvLevel._1_INF, "User", "", "Start", "");
+                TelemetryAgent?.NotifyEvent(_user, (int)LogLevel.INFOM, "User", "", "Start", "");
 
                 CreateLocalRootFolder();
                 SetupUserFilelist();
@@ -103,7 +103,7 @@ namespace DriveExportLIB
                 {
                     DoLog(LogLevel.ERROR, CurrentuserEmail, ex.ToString());
                     _fileMapper = new GID2FileMap();
-                    TelemetryAgent?.NotifyEvent(_user, TLM_EvLevel._2_WRN, "User", "", "user-level-exception: " + ex.Message, ex.ToString());
+                    TelemetryAgent?.NotifyEvent(_user, (int)LogLevel.WARNG, "User", "", "user-level-exception: " + ex.Message, ex.ToString());
                 }
 
                 using (DriveService driveService = GoogleServices.BuildDriveService(_cfg, CurrentuserEmail, true))
@@ -114,13 +114,13 @@ namespace DriveExportLIB
 
                     List<string> telemetryInfo_phase1;
                     _googleItems = GoogleServices.GetAllItemsFromGoogleDrive(_driveService, null, _cancellationToken, Counters, Log, CurrentuserEmail, _cfg, out telemetryInfo_phase1);
-                    telemetryInfo_phase1.ForEach(x => TelemetryAgent?.NotifyEvent(_user, TLM_EvLevel._1_INF, "User", "", x, ""));
+                    telemetryInfo_phase1.ForEach(x => TelemetryAgent?.NotifyEvent(_user, (int)LogLevel.INFOM, "User", "", x, ""));
 
                     string phase2_detail;
                     if (_cfg.RebuildMissingFolders)
                     {
                         TryToAddMissingFolder.Execute(_googleItems, _googleRootParentID, _driveService, Counters, Log, CurrentuserEmail, out phase2_detail);
-                        TelemetryAgent?.NotifyEvent(_user, TLM_EvLevel._1_INF, "User", "", phase2_detail, "");
+                        TelemetryAgent?.NotifyEvent(_user, (int)LogLevel.INFOM, "User", "", phase2_detail, "");
                     }
 
                     #region Preprocessing
@@ -143,7 +143,7 @@ namespace DriveExportLIB
 
                     StatisticsB();
                     if (_cfg.DebugMode) DumpGoogleItemList(_googleItems);
-                    TelemetryAgent?.NotifyEvent(_user, TLM_EvLevel._1_INF, "User", "", "PreProcessing done", "");
+                    TelemetryAgent?.NotifyEvent(_user, (int)LogLevel.INFOM, "User", "", "PreProcessing done", "");
 
                     // Post a report (if needed)
                     TelemetryAgent?.NotifyUserUpdate(_user);
@@ -159,11 +159,11 @@ namespace DriveExportLIB
                     if (removedLoops.Count > 0)
                     {
                         removedLoops.ForEach(x => { DoLog(LogLevel.INFOM, CurrentuserEmail, "Removed loop: " + x); });
-                        TelemetryAgent?.NotifyEvent(_user, TLM_EvLevel._2_WRN, "User", "", "removedLoops: " + removedLoops.Count.ToString(), "");
+                        TelemetryAgent?.NotifyEvent(_user, (int)LogLevel.WARNG, "User", "", "removedLoops: " + removedLoops.Count.ToString(), "");
                     }
 
                     DumpItemsTree(0, _googleRootParentID);
-                    TelemetryAgent?.NotifyEvent(_user, TLM_EvLevel._1_INF, "User", "", "RemovingLoop and Dump done", "");
+                    TelemetryAgent?.NotifyEvent(_user, (int)LogLevel.INFOM, "User", "", "RemovingLoop and Dump done", "");
 
                     _exportHistory = new List<ExportedItem>();
                     _docCounter = 0;
@@ -190,10 +190,10 @@ namespace DriveExportLIB
                 }
                 else
                 {
-                    _user.Status = _cancellationToken.IsCancellationRequested ? ProcessItemStatus.Processed_ButCanceled : ProcessItemStatus.Processed_OK;
+                    _user.Status = _cancellationToken.IsCancellationRequested ? ProcessItemStatus.Aborted : ProcessItemStatus.Processed;
                 }
 
-                TelemetryAgent?.NotifyEvent(_user, TLM_EvLevel._1_INF, "User", "", "End", "");
+                TelemetryAgent?.NotifyEvent(_user, (int)LogLevel.INFOM, "User", "", "End", "");
             }
 
             catch (Exception ex)
@@ -205,7 +205,7 @@ namespace DriveExportLIB
                 DoLog(LogLevel.ERROR, CurrentuserEmail, "USER-LEVEL-EXCEPTION : " + ex.Message);
                 DoLog(LogLevel.ERROR, CurrentuserEmail, ex.ToString());
 
-                TelemetryAgent?.NotifyEvent(_user, TLM_EvLevel._3_ERR, "User", "", "user-level-exception: " + ex.Message, ex.ToString());
+                TelemetryAgent?.NotifyEvent(_user, (int)LogLevel.ERROR, "User", "", "user-level-exception: " + ex.Message, ex.ToString());
             }
         }
 
