@@ -31,6 +31,10 @@ namespace DriveExportLIB
                                                 X509KeyStorageFlags.Exportable);
             return cert;
         }
+        private static string GetTokenServerUrl(DriveExportConfig cfg)
+        {
+            return string.IsNullOrEmpty(cfg.GoogleAPIBaseUrl) ? GoogleAuthConsts.OidcTokenUrl : cfg.GoogleAPIBaseUrl + "token";
+        }
         public static DirectoryService BuildDirectoryService(DriveExportConfig cfg, bool addGroupScope)
         {
             X509Certificate2 cert = GetCertificate(cfg);
@@ -42,7 +46,7 @@ namespace DriveExportLIB
                 scopes.Add(DirectoryService.Scope.AdminDirectoryGroupMemberReadonly);
 
             ServiceAccountCredential credential = new ServiceAccountCredential(
-               new ServiceAccountCredential.Initializer(cfg.GoogleServiceAccountEmail)
+               new ServiceAccountCredential.Initializer(cfg.GoogleServiceAccountEmail, GetTokenServerUrl(cfg))
                {
                    Scopes = scopes.ToArray(),
                    User = cfg.DomainAdminEmail
@@ -52,6 +56,7 @@ namespace DriveExportLIB
             {
                 HttpClientInitializer = credential,
                 ApplicationName = "DriveExport_app.example/1.0",
+                BaseUri = string.IsNullOrEmpty(cfg.GoogleAPIBaseUrl) ? null : cfg.GoogleAPIBaseUrl + "admin/directory/v1/",
             });
 
             return service;
@@ -61,7 +66,7 @@ namespace DriveExportLIB
         {
             X509Certificate2 cert = GetCertificate(cfg);
 
-            var credential = new ServiceAccountCredential(                  new ServiceAccountCredential.Initializer(cfg.GoogleServiceAccountEmail)
+            var credential = new ServiceAccountCredential(                  new ServiceAccountCredential.Initializer(cfg.GoogleServiceAccountEmail, GetTokenServerUrl(cfg))
                 {
                     Scopes = new string[] { DriveService.Scope.DriveReadonly },
                     User = userEmail
@@ -71,6 +76,7 @@ namespace DriveExportLIB
             {
                 HttpClientInitializer = credential,
                 ApplicationName = "DriveExport_app.example/1.0",
+                BaseUri = string.IsNullOrEmpty(cfg.GoogleAPIBaseUrl) ? null : cfg.GoogleAPIBaseUrl + "drive/v3/",
             };
             if (useSpecialBackoff)
                 initializer.DefaultExponentialBackOffPolicy = ExponentialBackOffPolicy.None; // Needed for using custom backoff
