@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -92,6 +93,19 @@ namespace DriveExport.Tests
                 Loggers.CloseAllFiles();
             }
         }
+
+        /// <summary>
+        /// Takes a file out of the stand-in's data; the stand-in reads the changed file again.
+        /// </summary>
+        public void RemoveFile(string id)
+        {
+            Newtonsoft.Json.Linq.JObject data = Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(DataFile));
+            data["Files"].First(f => (string)f["Id"] == id).Remove();
+            File.WriteAllText(DataFile, data.ToString());
+            File.SetLastWriteTimeUtc(DataFile, DateTime.UtcNow.AddMinutes(_edits++ + 1));
+        }
+
+        private int _edits;
 
         public void Dispose()
         {
