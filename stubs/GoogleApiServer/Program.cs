@@ -24,7 +24,11 @@ namespace GoogleApiServer
         public List<DomainUser> Users = new List<DomainUser>();
         public List<Group> Groups = new List<Group>();
         public List<DriveItem> Files = new List<DriveItem>();
+        public List<SharedDrive> Drives = new List<SharedDrive>();
     }
+
+    public class SharedDrive { public string Id, Name; public List<DrivePermission> Permissions = new List<DrivePermission>(); }
+    public class DrivePermission { public string EmailAddress, DisplayName, Type, Role; public bool Deleted; }
 
     public class DomainUser { public string PrimaryEmail; public bool Suspended; public string OrgUnitPath; }
     public class Group { public string Email; public List<GroupMember> Members = new List<GroupMember>(); }
@@ -34,7 +38,11 @@ namespace GoogleApiServer
     {
         public string Id, Name, MimeType, Owner, ModifiedTime, Content, ContentBase64;
         /// <summary>
-        /// "root" stands for the owner's My Drive root.
+        /// Set for an item of a shared drive, which has no owner.
+        /// </summary>
+        public string Drive;
+        /// <summary>
+        /// "root" stands for the owner's My Drive root, or for the item's shared drive.
         /// </summary>
         public List<string> Parents = new List<string>();
         public List<string> SharedWith = new List<string>();
@@ -170,9 +178,26 @@ namespace GoogleApiServer
         {
             var q = ctx.Request.QueryString;
             string[] parts = path.Split('/');
-            if (path == "files")
+            if (path == "teamdrives")
             {
-                IEnumerable<DriveItem> items = domain.Files.Where(f => CanSee(f, user)).Where(Query(q["q"], user));
+                IEnumerable<SharedDrive> drives = domain.Drives.Where(d => q["useDomainAdminAccess"] == "true" || IsMember(domain, d.Id, user));
+                var page = Page(drives.Select(d => (object)new { kind = "drive#teamDrive", id = d.Id, name = d.Name }), q["pageSize"], q["pageToken"], 10, out string next);
+                WriteJson(ctx, 200, new { kind = "drive#teamDriveList", teamDrives = page, nextPageToken = next });
+            }
+            else if (parts.Length == 3 && parts[0] == "files" && parts[2] == "permissions")
+            {
+                SharedDrive drive = domain.Drives.FirstOrDefault(d => d.Id == parts[1] && (q["useDomainAdminAccess"] == "true" || IsMember(domain, d.Id, user)));
+                if (drive == null) throw new ApiException(404, "notFound", "Shared drive not found: " + parts[1]);
+                var page = Page(drive.Permissions.Select(p => (object)new { kind = "drive#permission", displayName = p.DisplayName, emailAddress = p.EmailAddress, type = p.Type, role = p.Role, deleted = p.Deleted }), q["pageSize"], q["pageToken"], 100, out string next);
+                WriteJson(ctx, 200, new { kind = "drive#permissionList", permissions = page, nextPageToken = next });
+            }
+            else if (path == "files")
+            {
+                // corpora=drive (driveId) or the older corpora=teamDrive (teamDriveId) lists one
+                // shared drive; else only My Drive items are listed.
+                string driveID = q["corpora"] == "drive" ? q["driveId"] : q["corpora"] == "teamDrive" ? q["teamDriveId"] : null;
+                if (driveID != null && !IsMember(domain, driveID, user)) throw new ApiException(404, "notFound", "Shared drive not found: " + driveID);
+                IEnumerable<DriveItem> items = domain.Files.Where(f => f.Drive == driveID && CanSee(f, user)).Where(Query(q["q"], user));
                 var page = Page(items.Select(f => Metadata(f, user, domain)), q["pageSize"], q["pageToken"], 100, out string next);
                 WriteJson(ctx, 200, new { kind = "drive#fileList", files = page, nextPageToken = next });
             }
@@ -184,7 +209,7 @@ namespace GoogleApiServer
                     WriteJson(ctx, 200, new { id = RootID(user), name = "My Drive", mimeType = FolderMimeType, ownedByMe = true });
                     return;
                 }
-                DriveItem item = domain.Files.FirstOrDefault(f => f.Id == id && CanSee(f, user));
+                DriveItem item = domain.Files.FirstOrDefault(f => f.Id == id && (f.Drive != null ? IsMember(domain, f.Drive, user) : CanSee(f, user)));
                 if (item == null) throw new ApiException(404, "notFound", "File not found: " + id + ".");
 
                 if (parts.Length == 3 && parts[2] == "export")
@@ -206,7 +231,24 @@ namespace GoogleApiServer
 
         static string RootID(string user) => "root_" + user.Split('@')[0];
 
-        static bool CanSee(DriveItem f, string user) => f.Owner == user || f.SharedWith.Contains(user);
+        static bool CanSee(DriveItem f, string user) => f.Drive != null || f.Owner == user || f.SharedWith.Contains(user);
+
+        /// <summary>
+        /// A permission on the shared drive, for the user or a group that holds them (nested
+        /// groups included).
+        /// </summary>
+        static bool IsMember(Domain domain, string driveID, string user)
+        {
+            SharedDrive drive = domain.Drives.FirstOrDefault(d => d.Id == driveID);
+            return drive != null && drive.Permissions.Any(p => !p.Deleted && (p.Type == "user" ? p.EmailAddress == user : p.Type == "group" && GroupUsers(domain, p.EmailAddress).Contains(user)));
+        }
+
+        static IEnumerable<string> GroupUsers(Domain domain, string groupEmail)
+        {
+            Group group = domain.Groups.FirstOrDefault(g => g.Email == groupEmail);
+            if (group == null) return Enumerable.Empty<string>();
+            return group.Members.SelectMany(m => m.Type == "GROUP" ? GroupUsers(domain, m.Email) : new[] { m.Email });
+        }
 
         /// <summary>
         /// The q forms the exporter sends: mimeType='…', mimeType!='…', trashed=false|true and
@@ -233,13 +275,14 @@ namespace GoogleApiServer
         static object Metadata(DriveItem f, string user, Domain domain)
         {
             bool ownedByMe = f.Owner == user;
-            List<string> parents = f.Parents.Select(p => p == "root" ? RootID(f.Owner) : p)
-                .Where(p => ownedByMe || p == RootID(user) || domain.Files.Any(x => x.Id == p && CanSee(x, user))).ToList();
+            List<string> parents = f.Parents.Select(p => p == "root" ? f.Drive ?? RootID(f.Owner) : p)
+                .Where(p => ownedByMe || f.Drive != null || p == RootID(user) || domain.Files.Any(x => x.Id == p && CanSee(x, user))).ToList();
             byte[] bytes = f.IsGoogleType ? null : f.Bytes;
             return new
             {
                 kind = "drive#file",
                 id = f.Id,
+                driveId = f.Drive,
                 name = f.Name,
                 mimeType = f.MimeType,
                 ownedByMe,

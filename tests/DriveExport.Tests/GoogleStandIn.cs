@@ -95,14 +95,19 @@ namespace DriveExport.Tests
         }
 
         /// <summary>
-        /// Takes a file out of the stand-in's data; the stand-in reads the changed file again.
+        /// Changes the stand-in's data; the stand-in reads the changed file again.
         /// </summary>
-        public void RemoveFile(string id)
+        public void EditData(Action<Newtonsoft.Json.Linq.JObject> edit)
         {
             Newtonsoft.Json.Linq.JObject data = Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(DataFile));
-            data["Files"].First(f => (string)f["Id"] == id).Remove();
+            edit(data);
             File.WriteAllText(DataFile, data.ToString());
-            File.SetLastWriteTimeUtc(DataFile, DateTime.UtcNow.AddMinutes(_edits++ + 1));
+            File.SetLastWriteTimeUtc(DataFile, DateTime.UtcNow.AddMinutes(++_edits));
+        }
+
+        public void RemoveFile(string id)
+        {
+            EditData(data => data["Files"].First(f => (string)f["Id"] == id).Remove());
         }
 
         private int _edits;
