@@ -529,22 +529,9 @@ namespace DriveExportLIB
         void BuildChildrenIndex()
         {
             DoLog(LogLevel.DEBUG, CurrentuserEmail, "BuildChildrenIndex");
-            _childrenIndex = new Dictionary<string, List<File>>();
             // An item with several parents is added under each one, so it is exported into every
             // parent folder.
-            foreach (File item in _googleItems)
-            {
-                if (item.Parents != null)
-                {
-                    foreach (string parent in item.Parents)
-                    {
-                        if (!_childrenIndex.ContainsKey(parent))
-                            _childrenIndex.Add(parent, new List<File>());
-
-                        _childrenIndex[parent].Add(item);
-                    }
-                }
-            }
+            _childrenIndex = CommonProcessing.BuildChildrenIndex(_googleItems);
         }
 
         void DumpGoogleItemList(List<File> gdriveItemList)
