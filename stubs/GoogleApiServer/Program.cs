@@ -197,7 +197,7 @@ namespace GoogleApiServer
                 // shared drive; else only My Drive items are listed.
                 string driveID = q["corpora"] == "drive" ? q["driveId"] : q["corpora"] == "teamDrive" ? q["teamDriveId"] : null;
                 if (driveID != null && !IsMember(domain, driveID, user)) throw new ApiException(404, "notFound", "Shared drive not found: " + driveID);
-                IEnumerable<DriveItem> items = domain.Files.Where(f => f.Drive == driveID && CanSee(f, user)).Where(Query(q["q"], user));
+                IEnumerable<DriveItem> items = domain.Files.Where(f => f.Drive == driveID && CanSee(domain, f, user)).Where(Query(q["q"], user));
                 var page = Page(items.Select(f => Metadata(f, user, domain)), q["pageSize"], q["pageToken"], 100, out string next);
                 WriteJson(ctx, 200, new { kind = "drive#fileList", files = page, nextPageToken = next });
             }
@@ -209,7 +209,7 @@ namespace GoogleApiServer
                     WriteJson(ctx, 200, new { id = RootID(user), name = "My Drive", mimeType = FolderMimeType, ownedByMe = true });
                     return;
                 }
-                DriveItem item = domain.Files.FirstOrDefault(f => f.Id == id && (f.Drive != null ? IsMember(domain, f.Drive, user) : CanSee(f, user)));
+                DriveItem item = domain.Files.FirstOrDefault(f => f.Id == id && CanSee(domain, f, user));
                 if (item == null) throw new ApiException(404, "notFound", "File not found: " + id + ".");
 
                 if (parts.Length == 3 && parts[2] == "export")
@@ -231,7 +231,11 @@ namespace GoogleApiServer
 
         static string RootID(string user) => "root_" + user.Split('@')[0];
 
-        static bool CanSee(DriveItem f, string user) => f.Drive != null || f.Owner == user || f.SharedWith.Contains(user);
+        /// <summary>
+        /// A shared drive's item is seen by its members; another item by its owner and those it is
+        /// shared with.
+        /// </summary>
+        static bool CanSee(Domain domain, DriveItem f, string user) => f.Drive != null ? IsMember(domain, f.Drive, user) : f.Owner == user || f.SharedWith.Contains(user);
 
         /// <summary>
         /// A permission on the shared drive, for the user or a group that holds them (nested
@@ -276,7 +280,7 @@ namespace GoogleApiServer
         {
             bool ownedByMe = f.Owner == user;
             List<string> parents = f.Parents.Select(p => p == "root" ? f.Drive ?? RootID(f.Owner) : p)
-                .Where(p => ownedByMe || f.Drive != null || p == RootID(user) || domain.Files.Any(x => x.Id == p && CanSee(x, user))).ToList();
+                .Where(p => ownedByMe || f.Drive != null || p == RootID(user) || domain.Files.Any(x => x.Id == p && CanSee(domain, x, user))).ToList();
             byte[] bytes = f.IsGoogleType ? null : f.Bytes;
             return new
             {
