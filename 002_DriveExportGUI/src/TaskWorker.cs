@@ -70,10 +70,15 @@ namespace DriveExportGUI
                 // Result is set on the background thread before the await completes, so callers
                 // read it after awaiting Run.
                 _workingTask = Task.Factory.StartNew(() => Result = _todoMethod.Invoke(inParam, _workingTaskCTS.Token));
-                await _workingTask;
-                // Cleared only after a normal finish; if the delegate throws, the await rethrows
-                // and later calls do nothing.
-                _workingTask = null;
+                try
+                {
+                    await _workingTask;
+                }
+                finally
+                {
+                    // Cleared also when the delegate throws, so a later call can run a new job.
+                    _workingTask = null;
+                }
             }
 
         }

@@ -75,9 +75,10 @@ namespace DriveExport.Tests
         }
 
         /// <summary>
-        /// Runs the job as the command-line program joins it: loggers, Exporter, DoJob.
+        /// Runs the job as the command-line program joins it: loggers, Exporter, DoJob; setup may
+        /// hand the exporter a cancellation token and progress handler first.
         /// </summary>
-        public ExitCode RunExport(DriveExportConfig cfg, out Exporter exporter)
+        public ExitCode RunExport(DriveExportConfig cfg, out Exporter exporter, Action<Exporter> setup = null)
         {
             Loggers.Init(cfg, true, true, null);
             Loggers.SetupLogFiles();
@@ -86,6 +87,7 @@ namespace DriveExport.Tests
                 exporter = new Exporter(cfg);
                 exporter.Log += new Log(Loggers.WriteLog);
                 exporter.LogExportedItem += new LogExportedItem(Loggers.WriteTSV);
+                setup?.Invoke(exporter);
                 return exporter.DoJob();
             }
             finally

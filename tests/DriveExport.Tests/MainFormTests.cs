@@ -55,5 +55,17 @@ namespace DriveExport.Tests
             Assert.Contains("Verifing license...", log);
             Assert.Contains("CheckLicense: License code is invalid", log);
         }
+
+        [Fact]
+        public async System.Threading.Tasks.Task WorkerRunsAgainAfterAJobThatThrew()
+        {
+            int calls = 0;
+            TaskWorker<int, int, string> worker = new TaskWorker<int, int, string>((x, token) => { if (++calls == 1) throw new InvalidOperationException("first"); return x * 2; }, null, null);
+
+            await Assert.ThrowsAsync<InvalidOperationException>(() => worker.Run(1));
+            await worker.Run(21);
+
+            Assert.Equal(42, worker.Result);
+        }
     }
 }

@@ -2,6 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
 using DriveExportLIB;
 using Xunit;
 using File = Google.Apis.Drive.v3.Data.File;
@@ -69,6 +73,47 @@ namespace DriveExport.Tests
             calls = 0;
             Assert.Throws<PathTooLongException>(() => XRetry.Exec(() => { calls++; throw new PathTooLongException(); }, 5, 1, typeof(PathTooLongException)));
             Assert.Equal(1, calls);
+        }
+
+        [Fact]
+        public void DriveRequestsRetryAServerErrorWhoseBodyIsNotAnApiError()
+        {
+            using (GoogleStandIn google = new GoogleStandIn())
+            {
+                TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+                probe.Start();
+                string url = "http://localhost:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
+                probe.Stop();
+                HttpListener listener = new HttpListener();
+                listener.Prefixes.Add(url);
+                listener.Start();
+                int fileListCalls = 0;
+                Task.Run(() =>
+                {
+                    while (listener.IsListening)
+                    {
+                        HttpListenerContext ctx;
+                        try { ctx = listener.GetContext(); } catch (HttpListenerException) { return; }
+                        // The token endpoint answers; the first file list is a proxy's 503 page.
+                        bool token = ctx.Request.Url.AbsolutePath == "/token";
+                        bool fail = !token && ++fileListCalls == 1;
+                        byte[] body = Encoding.UTF8.GetBytes(fail ? "<html>Service Unavailable</html>" : token ? "{\"access_token\":\"t\",\"token_type\":\"Bearer\",\"expires_in\":3600}" : "{\"files\":[]}");
+                        ctx.Response.StatusCode = fail ? 503 : 200;
+                        ctx.Response.ContentType = fail ? "text/html" : "application/json";
+                        ctx.Response.OutputStream.Write(body, 0, body.Length);
+                        ctx.Response.Close();
+                    }
+                });
+                DriveExportConfig cfg = google.NewConfig(Helpers.NewTempDir());
+                cfg.GoogleAPIBaseUrl = url;
+
+                using (Google.Apis.Drive.v3.DriveService service = GoogleServices.BuildDriveService(cfg, "ann@example.test", true))
+                {
+                    Assert.Empty(service.Files.List().Execute().Files);
+                }
+                listener.Stop();
+                Assert.Equal(2, fileListCalls);
+            }
         }
 
         [Fact]

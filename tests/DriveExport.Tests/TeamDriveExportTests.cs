@@ -65,6 +65,37 @@ namespace DriveExport.Tests
         }
 
         [Fact]
+        public void ACancelledDriveMovesNoneOfTheFilesItDidNotReachAside()
+        {
+            using (GoogleStandIn google = new GoogleStandIn())
+            {
+                DriveExportConfig cfg = google.NewConfig(Helpers.NewTempDir());
+                cfg.TeamDriveDocsQuota = -1;
+                cfg.SkipUserDrives = true;
+                google.EditData(data =>
+                {
+                    for (int i = 0; i < 10; i++)
+                        ((Newtonsoft.Json.Linq.JArray)data["Files"]).Add(Newtonsoft.Json.Linq.JObject.FromObject(new { Id = "td-eng-note" + i, Name = "note" + i + ".txt", MimeType = "text/plain", Drive = "td-eng", Parents = new[] { "root" }, ModifiedTime = "2026-03-01T10:00:00.000Z", Content = "Note " + i }));
+                });
+                string eng = Path.Combine(cfg.OutputFolder, "TD", "engineering");
+                google.RunExport(cfg, out Exporter exporter);
+                Assert.Equal(10, Directory.GetFiles(eng, "note*.txt").Length);
+
+                // Cancelled while the drive's workers run, with extra files moved aside.
+                cfg.DeleteExtraFiles = 1;
+                System.Threading.CancellationTokenSource cts = new System.Threading.CancellationTokenSource();
+                google.RunExport(cfg, out exporter, e =>
+                {
+                    e.SetCancellationToken(cts.Token);
+                    e.UserProgress = (name, done, total) => { if (name == "td-eng" && done == 4) cts.Cancel(); };
+                });
+                Assert.True(cts.IsCancellationRequested);
+                Assert.Equal(10, Directory.GetFiles(eng, "note*.txt").Length);
+                Assert.False(Directory.Exists(Path.Combine(eng, "___DeletedItems")));
+            }
+        }
+
+        [Fact]
         public void QuotaStopsADriveAsOverQuotaAndZeroLeavesDrivesOut()
         {
             using (GoogleStandIn google = new GoogleStandIn())

@@ -80,6 +80,7 @@ namespace DriveExportLIB
             }
             else
             {
+                HttpResponseMessage rm = null;
                 try
                 {
                     currentFileOutStream.Close(); //we will write the file with a different library
@@ -87,7 +88,7 @@ namespace DriveExportLIB
 
                     // ResponseHeadersRead lets the body be streamed to disk instead of buffered in
                     // memory, which matters for files too large for the normal export.
-                    HttpResponseMessage rm = await driveService.HttpClient.GetAsync(urlSuffix, HttpCompletionOption.ResponseHeadersRead);
+                    rm = await driveService.HttpClient.GetAsync(urlSuffix, HttpCompletionOption.ResponseHeadersRead);
 
                     if (rm.StatusCode == HttpStatusCode.OK)
                     {
@@ -118,6 +119,10 @@ namespace DriveExportLIB
                     // Failures are returned as an ERROR result rather than thrown, so one bad file
                     // does not abort the export.
                     return new Result() { DownloadResult = MediaDownloadResult.ERROR, LogMessage = "EXCEPTION: " + ex.Message };
+                }
+                finally
+                {
+                    rm?.Dispose();
                 }
             }
         }

@@ -97,15 +97,17 @@ namespace DriveExportLIB
 
                         // The error body is read synchronously here because the handler delegate
                         // returns a plain bool. Only the first error entry's reason decides
-                        // whether a 403 or 429 is retried.
-                        RequestError error = service.DeserializeError(response).Result;
+                        // whether a 403 or 429 is retried; a body that is not an API error, or
+                        // one with no entries, gives no reason.
+                        string reason = null;
+                        try { reason = service.DeserializeError(response).Result.Errors?.FirstOrDefault()?.Reason; } catch (Exception) { }
                         // See https://developers.google.com/drive/v3/web/handle-errors#error_codes
                         // extending the back-off to HTTP 403 and 429 with the correct error reasons
                         if (response.StatusCode == System.Net.HttpStatusCode.Forbidden
-                            && (error.Errors[0].Reason == "rateLimitExceeded" || error.Errors[0].Reason == "userRateLimitExceeded")) return true;
+                            && (reason == "rateLimitExceeded" || reason == "userRateLimitExceeded")) return true;
                         // A 429 is retried only for rateLimitExceeded. A 403 is also retried for
                         // userRateLimitExceeded.
-                        if (response.StatusCode == (System.Net.HttpStatusCode)429 && error.Errors[0].Reason == "rateLimitExceeded") return true;
+                        if (response.StatusCode == (System.Net.HttpStatusCode)429 && reason == "rateLimitExceeded") return true;
 
                         // limit also not-Google API issues found in production
                         if (response.StatusCode == HttpStatusCode.ServiceUnavailable) return true;

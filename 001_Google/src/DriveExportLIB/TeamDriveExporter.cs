@@ -172,12 +172,13 @@ namespace DriveExportLIB
                             File googleItem;
                             if (!queue.TryDequeue(out googleItem)) break;
                             // The counter is shared by all workers and also serves as the return
-                            // value. Once the limit is passed it counts the one dequeued item that
-                            // is never processed, so the result can be maxElements + 1.
-                            Interlocked.Increment(ref processedItemCount);
+                            // value. Each worker decides on the value its own increment gave. Once
+                            // the limit is passed it also counts the dequeued items that are never
+                            // processed, one for each worker that stops there.
+                            int myItemCount = Interlocked.Increment(ref processedItemCount);
                             // A negative maxElements means no limit. With a limit of 0, the first
                             // dequeue already sets licenseLimitReached and nothing is exported.
-                            if (this._maxElements >= 0 && processedItemCount > this._maxElements)
+                            if (this._maxElements >= 0 && myItemCount > this._maxElements)
                             {
                                 // This flag is written by several workers without a lock, but it
                                 // only ever turns from false to true, and it is read after
@@ -186,7 +187,7 @@ namespace DriveExportLIB
                                 break;
                             }
 
-                            this.DoUserProgress(processedItemCount, totalItemsCount);
+                            this.DoUserProgress(myItemCount, totalItemsCount);
 
                             DownloadOrExportItem(driveService, googleItem);
 
@@ -211,7 +212,9 @@ namespace DriveExportLIB
 
                     // remove extra files, extra folders
 
-                    if (!licenseLimitReached && this._cfg.DeleteExtraFiles > 0)
+                    // After a cancellation the items left in the queue are not in the processed
+                    // lists, so nothing is removed.
+                    if (!licenseLimitReached && !this._cancellationToken.IsCancellationRequested && this._cfg.DeleteExtraFiles > 0)
                     {
                         //RETRY LOGIC
                         XRetry.Exec(
@@ -483,7 +486,10 @@ namespace DriveExportLIB
         {
             // Takes the first 4 bytes of the MD5 digest as 8 lowercase hex characters. This is
             // meant for telling names apart, not for security.
-            return BitConverter.ToString(MD5.Create().ComputeHash(Encoding.UTF8.GetBytes(value)), 0, 4).Replace("-", String.Empty).ToLower();
+            using (MD5 md5 = MD5.Create())
+            {
+                return BitConverter.ToString(md5.ComputeHash(Encoding.UTF8.GetBytes(value)), 0, 4).Replace("-", String.Empty).ToLower();
+            }
         }
 
         private void SetupUserFilelist()

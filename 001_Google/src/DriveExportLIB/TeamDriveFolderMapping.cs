@@ -100,8 +100,8 @@ namespace DriveExportLIB
             foreach (TeamDriveFolderMapping item in this.Items)
             {
                 // Strips characters that XML cannot hold, so that serialization does not throw on
-                // drive names containing them.
-                item.TeamDriveName = new string(item.TeamDriveName.Where<char>(c => XmlConvert.IsXmlChar(c)).ToArray());
+                // drive names containing them. Both halves of a valid surrogate pair are kept.
+                item.TeamDriveName = new string(item.TeamDriveName.Where<char>((c, i) => XmlConvert.IsXmlChar(c) || char.IsSurrogatePair(item.TeamDriveName, i) || (i > 0 && char.IsSurrogatePair(item.TeamDriveName, i - 1))).ToArray());
             }
             this.SaveDT = DateTime.Now;
             var serializer = new XmlSerializer(typeof(TeamDriveFolderMap));

@@ -632,11 +632,13 @@ namespace DriveExportLIB
 
         private string CalculateHash(string value)
         {
-            MD5 md5Hasher = MD5.Create();
-            byte[] valueBytes = Encoding.UTF8.GetBytes(value);
-            // Only the first 4 bytes of the MD5 hash are kept, giving 8 lowercase hex characters.
-            // This is short enough for names and stable from run to run.
-            return BitConverter.ToString(md5Hasher.ComputeHash(valueBytes), 0, 4).Replace("-", string.Empty).ToLower();
+            using (MD5 md5Hasher = MD5.Create())
+            {
+                byte[] valueBytes = Encoding.UTF8.GetBytes(value);
+                // Only the first 4 bytes of the MD5 hash are kept, giving 8 lowercase hex characters.
+                // This is short enough for names and stable from run to run.
+                return BitConverter.ToString(md5Hasher.ComputeHash(valueBytes), 0, 4).Replace("-", string.Empty).ToLower();
+            }
         }
 
         private void UpdateMediaDownloadCounter(MediaDownloadResult result)

@@ -37,7 +37,10 @@ namespace TelemetryCommon
         public static TDocument Create(string realID)
         {
             TDocument res = new TDocument();
-            res.ID = System.Security.Cryptography.SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(realID));
+            using (System.Security.Cryptography.SHA256 sha256 = System.Security.Cryptography.SHA256.Create())
+            {
+                res.ID = sha256.ComputeHash(Encoding.UTF8.GetBytes(realID));
+            }
             return res;
         }
     }

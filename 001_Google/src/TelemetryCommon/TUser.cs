@@ -70,7 +70,10 @@ namespace TelemetryCommon
         public static TUser Create(string realUserName, bool isTeamDrive)
         {
             TUser res = new TUser();
-            res.ID = System.Security.Cryptography.SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(realUserName));
+            using (System.Security.Cryptography.SHA256 sha256 = System.Security.Cryptography.SHA256.Create())
+            {
+                res.ID = sha256.ComputeHash(Encoding.UTF8.GetBytes(realUserName));
+            }
             if (isTeamDrive)
             {
                 res.ID = new byte[] { 0xFF, 0xFF, 0xFF, 0xFF }.Concat(res.ID).ToArray();
