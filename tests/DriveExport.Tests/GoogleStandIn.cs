@@ -2,8 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using DriveExportLIB;
 
@@ -29,10 +27,7 @@ namespace DriveExport.Tests
             Openssl("pkcs12 -export -legacy -in c.pem -inkey k.pem -out key.p12 -passout pass:notasecret");
             File.Copy(Path.Combine(Helpers.BinDir, "sample-domain.json"), DataFile);
 
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int port = Helpers.FreePort();
             BaseUrl = "http://localhost:" + port + "/";
 
             _process = Helpers.StartProgram("GoogleApiServer.exe", "\"" + DataFile + "\" " + port, Dir, _output);

@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using Xunit;
@@ -10,6 +12,15 @@ namespace DriveExport.Tests
     public static class Helpers
     {
         public static string BinDir => AppDomain.CurrentDomain.BaseDirectory;
+
+        public static int FreePort()
+        {
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
+        }
 
         public static string NewTempDir()
         {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
 using DriveExportLIB;
@@ -80,10 +79,7 @@ namespace DriveExport.Tests
         {
             using (GoogleStandIn google = new GoogleStandIn())
             {
-                TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-                probe.Start();
-                string url = "http://localhost:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
-                probe.Stop();
+                string url = "http://localhost:" + Helpers.FreePort() + "/";
                 HttpListener listener = new HttpListener();
                 listener.Prefixes.Add(url);
                 listener.Start();
