@@ -88,7 +88,7 @@ namespace DriveExport
                 // when the crash happened.
                 Common.NotifyGlobalCrash("UNDEFINED-6847390278674", "CMD VERSION - Exception : " + ex.ToString());
 
-                return 1;
+                return (int)ExitCode.GLOBAL_EXECPTION;
             }
             finally
             {
@@ -137,14 +137,14 @@ namespace DriveExport
             if (args.Length == 0)
             {
                 WriteToConsole("Usage: DriveExport.exe configfile.xml\n\n\n");
-                return 10;
+                return (int)ExitCode.CONFIG_FILE_NOT_SPECIFIED;
             }
 
             // Only args[0] is used; extra arguments such as -silentmode are ignored here.
             if (!File.Exists(args[0]))
             {
                 WriteToConsole("ERROR: the config file does not exist\n\n\n", ConsoleColor.Red);
-                return 11;
+                return (int)ExitCode.CONFIG_FILE_DOES_NOT_EXIST;
             }
 
             // Returns null both on a read or parse failure and on an empty licence code, so both
@@ -153,7 +153,7 @@ namespace DriveExport
             if (_cfg == null)
             {
                 //the error message is written into ParseConfigFile
-                return 12;
+                return (int)ExitCode.CANNOT_READ_OR_INVALID_CONFIG_FILE;
             }
 
             //***********************
@@ -173,7 +173,7 @@ namespace DriveExport
             DriveExportLIB.Loggers.WriteLog(DriveExportLIB.LogLevel.INFOM, "-", $"DefaultConnectionLimit={System.Net.ServicePointManager.DefaultConnectionLimit}");
             // Raised to at least 100 so parallel downloads are not throttled by the default
             // per-host connection limit; a higher configured value is kept.
-            if (System.Net.ServicePointManager.DefaultConnectionLimit < (100))
+            if (System.Net.ServicePointManager.DefaultConnectionLimit < 100)
             {
                 System.Net.ServicePointManager.DefaultConnectionLimit = 100;
             }
@@ -284,7 +284,7 @@ namespace DriveExport
 
                     telemetryAgent.NotifyEnd(ExitCode.GLOBAL_EXECPTION, "Unmanaged exception: " + ex.Message, ex.ToString(), null);
 
-                    return 1;
+                    return (int)ExitCode.GLOBAL_EXECPTION;
                 }
                 finally
                 {
