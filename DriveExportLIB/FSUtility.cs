@@ -57,9 +57,9 @@ namespace DriveExportLIB
         {
             try
             {
-                MethodInfo a = Type.GetType("System.AppContext").GetMethod("SetSwitch");
-                a.Invoke(null, new object[] { "Switch.System.IO.UseLegacyPathHandling", false });
-                a.Invoke(null, new object[] { "Switch.System.IO.BlockLongPaths", false });
+                MethodInfo setSwitch = Type.GetType("System.AppContext").GetMethod("SetSwitch");
+                setSwitch.Invoke(null, new object[] { "Switch.System.IO.UseLegacyPathHandling", false });
+                setSwitch.Invoke(null, new object[] { "Switch.System.IO.BlockLongPaths", false });
             }
             catch (Exception)
             {
@@ -77,7 +77,7 @@ namespace DriveExportLIB
         {
             try
             {
-                MethodInfo a = Type.GetType("System.AppContext").GetMethod("TryGetSwitch");
+                MethodInfo tryGetSwitch = Type.GetType("System.AppContext").GetMethod("TryGetSwitch");
 
                 bool switchValue = false;
 
@@ -85,7 +85,7 @@ namespace DriveExportLIB
                 // parameters[1], which is read below.
                 object[] parameters = new object[] { switchName, switchValue };
 
-                bool switchFound = (bool)a.Invoke(null, parameters);
+                bool switchFound = (bool)tryGetSwitch.Invoke(null, parameters);
 
                 // Returns "Not_Set" when the switch has never been assigned.
                 if (switchFound)

@@ -111,12 +111,12 @@ namespace DriveExportLIB
                 }
 
                 bool licenseLimitReached = false;
-                List<string> justReadWriteExceptions;
+                List<string> feedbackInfos;
                 using (DriveService driveService = GoogleServices.BuildDriveService(this._cfg, this._myTeamDrive.FirstUserEmail, true))
                 {
                     // JUST READ ALL !!!!!!!
-                    List<File> allGoogleItemsBeforeSanitization = GoogleServices.GetAllItemsFromGoogleDrive(driveService, this._myTeamDrive.TeamDriveID, this._cancellationToken, this.Counters, this.Log, this._myTeamDrive.TeamDriveID, this._cfg, out justReadWriteExceptions);
-                    justReadWriteExceptions.ForEach(x =>
+                    List<File> allGoogleItemsBeforeSanitization = GoogleServices.GetAllItemsFromGoogleDrive(driveService, this._myTeamDrive.TeamDriveID, this._cancellationToken, this.Counters, this.Log, this._myTeamDrive.TeamDriveID, this._cfg, out feedbackInfos);
+                    feedbackInfos.ForEach(x =>
                     {
                         if (this.TelemetryAgent != null)
                         {

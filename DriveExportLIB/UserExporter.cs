@@ -125,23 +125,23 @@ namespace DriveExportLIB
 
                     #region Preprocessing
 
-                    // Order matters. StatisticsA counts the raw list before the special folders
+                    // Order matters. StatisticsPreFiltering counts the raw list before the special folders
                     // are added. The special folders must exist before the unknown-parent check,
                     // or items reassigned to them would look unknown. Orphan and shared handling
                     // must run before PreProcessItemForUnknownParent, which reads Parents[0]
                     // without a null check.
-                    StatisticsA();
+                    StatisticsPreFiltering();
                     AddSpecialFolderToMainList();
                     PreProcessItemForSharedAndOrphaned();
                     PreProcessItemForUnknownParent();
                     // External non-folder items are dropped after parent fixing. Because of this,
-                    // StatisticsB, which sets the progress total, counts only the items that will
+                    // StatisticsPostFiltering, which sets the progress total, counts only the items that will
                     // really be exported.
                     PreProcessForExternalItems();
 
                     CommonProcessing.SanitizeNames(_googleItems);
 
-                    StatisticsB();
+                    StatisticsPostFiltering();
                     if (_cfg.DebugMode) DumpGoogleItemList(_googleItems);
                     TelemetryAgent?.NotifyEvent(_user, (int)LogLevel.INFOM, "User", "", "PreProcessing done", "");
 
@@ -490,9 +490,9 @@ namespace DriveExportLIB
                 if (_cfg.DeleteExtraFiles == 2)
                 {
                     // Delete extra folders
-                    foreach (string extraFromlderNameOnly in extraFolderNames)
+                    foreach (string extraFolderNameOnly in extraFolderNames)
                     {
-                        string extraFolderNameFullPath = Path.Combine(currentFolderPath, extraFromlderNameOnly);
+                        string extraFolderNameFullPath = Path.Combine(currentFolderPath, extraFolderNameOnly);
                         DoLog(LogLevel.INFOM, CurrentuserEmail, "RemoveExtraFolders - Deleting " + extraFolderNameFullPath);
                         // Files are counted before delete or move, because afterwards the source
                         // no longer exists to count.
@@ -607,7 +607,7 @@ namespace DriveExportLIB
                 System.IO.File.Delete(_userFileListFileName);
         }
 
-        private void StatisticsA()
+        private void StatisticsPreFiltering()
         {
             _user.Statistics_DocCount = _googleItems.Count(x => x.MimeType != MimeType.DriveFolder);
             _user.Statistics_FolderCount = _googleItems.Count(x => x.MimeType == MimeType.DriveFolder);
@@ -618,7 +618,7 @@ namespace DriveExportLIB
             DoLog(LogLevel.INFOM, CurrentuserEmail, "Items count (not folders) : " + _user.Statistics_DocCount.ToString());
         }
 
-        private void StatisticsB()
+        private void StatisticsPostFiltering()
         {
             _user.Statistics_DocCountFiltered = _googleItems.Count(x => x.MimeType != MimeType.DriveFolder);
             _user.Statistics_FolderCountFiltered = _googleItems.Count(x => x.MimeType == MimeType.DriveFolder);
