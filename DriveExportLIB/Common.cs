@@ -2,10 +2,8 @@ using System;
 using System.IO;
 using System.Net;
 using System.Security.Cryptography.X509Certificates;
-using System.Security.Cryptography.X509Certificates;
 using System.Xml;
 using System.Xml.Serialization;
-using System.ServiceModel;
 using System.ServiceModel;
 using DriveExportLIB.DriveExportAPI;
 

@@ -107,8 +107,7 @@ namespace DriveExportLIB
                 System.IO.File.Delete(htmlReport);
 
             //Get the user list of the domain from google
-            List<User> userList;
-            userList = GoogleServices.GetUserListFromDomain(_cfg.DomainName, _cfg, Counters, Log);
+            List<User> userList = GoogleServices.GetUserListFromDomain(_cfg.DomainName, _cfg, Counters, Log);
 
             if (TelemetryAgent != null)
                 TelemetryAgent.NotifyProcessItemsList(userList.Count, null, userList.ToArray());
@@ -577,14 +576,13 @@ namespace DriveExportLIB
             };
 
 
-            Action actionLoadBalancing = externalTask;
             // The number of consumers is the ceiling of sqrt(2 × DegreeOfParallelism). For
             // example, 8 gives sqrt(16) = 4, and 10 gives sqrt(20) ≈ 4.47, rounded up to 5.
             int TeamDriveExternalTasks = (int)Math.Ceiling(Math.Sqrt(_cfg.DegreeOfParallelism * 2));
 
             DoLog(LogLevel.INFOM, "-", "TeamDriveExternalTasks: " + TeamDriveExternalTasks.ToString());
 
-            Action[] actionsLoadBalancing = Enumerable.Repeat(actionLoadBalancing, TeamDriveExternalTasks).ToArray();
+            Action[] actionsLoadBalancing = Enumerable.Repeat(externalTask, TeamDriveExternalTasks).ToArray();
 
             Parallel.Invoke(new ParallelOptions { CancellationToken = _cancellationToken }, actionsLoadBalancing);
 

@@ -4,7 +4,6 @@ using Google.Apis.Auth.OAuth2;
 using Google.Apis.Drive.v3;
 using Google.Apis.Drive.v3.Data;
 using Google.Apis.Http;
-using Google.Apis.Requests;
 using Google.Apis.Services;
 using Google.Apis.Util;
 using System;
@@ -410,8 +409,7 @@ namespace DriveExportLIB
 
                     // REAL REQUEST
                     counters.IncrementGAPICalls();
-                    TeamDriveList teamdrivesList = null;
-                    teamdrivesList = teamdrivesListRequest.Execute();
+                    TeamDriveList teamdrivesList = teamdrivesListRequest.Execute();
 
                     teamDrives.AddRange(teamdrivesList.TeamDrives);
                     pageToken = teamdrivesList.NextPageToken;
@@ -600,8 +598,7 @@ namespace DriveExportLIB
 
                             // REAL REQUEST
                             counters.IncrementGAPICalls();
-                            TeamDriveList teamdrivesList = null;
-                            teamdrivesList = teamdrivesListRequest.Execute();
+                            TeamDriveList teamdrivesList = teamdrivesListRequest.Execute();
 
                             teamDrives.AddRange(teamdrivesList.TeamDrives);
                             pageToken = teamdrivesList.NextPageToken;
@@ -655,10 +652,10 @@ namespace DriveExportLIB
             feedbackInfos = "Get Team Drives list from Google - END. " + "Requests=" + requestCounter + " ElapsedTime=" + DateTime.Now.Subtract(start).ToString();
             Log?.Invoke(LogLevel.INFOM, NOUSERLOG, feedbackInfos);
 
-            var rr = dictTeamDrives.Values.ToList();
+            var teamDrivesOutput = dictTeamDrives.Values.ToList();
             // Only the skip list is applied in this variant. The allow list is not.
-            ApplySkipTeamDriveListFileName(rr, cfg);
-            return rr;
+            ApplySkipTeamDriveListFileName(teamDrivesOutput, cfg);
+            return teamDrivesOutput;
         }
 
         /// <summary>

@@ -88,7 +88,7 @@ namespace DriveExportLIB
                 {
                     if (action.Type == ExportAction.IGNORE)
                     {
-                        fileNameWithoutPath = "{" + driveFile.Name + "}"; ;
+                        fileNameWithoutPath = "{" + driveFile.Name + "}";
                         downloadResult = MediaDownloadResult.NOT_MANAGED;
                         // In a do-while, continue jumps to the loop condition; NOT_MANAGED and
                         // SKIP are not ERROR, so the loop ends after this attempt.
@@ -148,12 +148,12 @@ namespace DriveExportLIB
                                     // confirms acknowledgement is a second request sent with
                                     // AcknowledgeAbuse set. It writes into the same stream, after
                                     // whatever the first request wrote.
-                                    if (progress.Exception is GoogleApiException
-                                        && ((GoogleApiException)progress.Exception).HttpStatusCode == HttpStatusCode.Forbidden
-                                        && ((GoogleApiException)progress.Exception).Error != null
-                                        && ((GoogleApiException)progress.Exception).Error.Errors != null
-                                        && ((GoogleApiException)progress.Exception).Error.Errors.Count > 0
-                                        && ((GoogleApiException)progress.Exception).Error.Errors[0].Reason == "cannotDownloadAbusiveFile"
+                                    if (progress.Exception is GoogleApiException gex
+                                        && gex.HttpStatusCode == HttpStatusCode.Forbidden
+                                        && gex.Error != null
+                                        && gex.Error.Errors != null
+                                        && gex.Error.Errors.Count > 0
+                                        && gex.Error.Errors[0].Reason == "cannotDownloadAbusiveFile"
                                         && _cfg.GoogleAcknowledgeAbuse == DriveExportConfig.GoogleAcknowledgeAbuseConfirm
                                         )
                                     {

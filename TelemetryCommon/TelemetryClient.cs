@@ -40,7 +40,7 @@ namespace TelemetryCommon
                     wc.Headers.Add(HTTPHeaderPrefix + "PID", parentID != null ? Convert.ToBase64String(parentID) : "");
                     wc.Headers.Add(HTTPHeaderPrefix + "DT", dataType.ToString());
 
-                    var res = wc.UploadData(_url, arr);
+                    wc.UploadData(_url, arr);
 
                     var _ = wc.ResponseHeaders[HTTPHeaderPrefix+"RES"];
                 }
